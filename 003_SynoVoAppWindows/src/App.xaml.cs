@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace SynoVo.App.Windows;
+
+public partial class App : Application
+{
+}
