@@ -15,3 +15,12 @@ public abstract record FileTransferMessage(Guid TransferId)
 
 /// <summary>Początek transferu: ścieżka względna pliku i jego rozmiar w bajtach.</summary>
 public sealed record FileBegin(Guid TransferId, string RelativePath, long Size) : FileTransferMessage(TransferId);
+
+/// <summary>Kolejny kawałek zawartości pliku; [Index] liczy od zera.</summary>
+public sealed record FileChunk(Guid TransferId, int Index, byte[] Data) : FileTransferMessage(TransferId);
+
+/// <summary>Koniec zawartości: odbiorca przenosi plik na miejsce.</summary>
+public sealed record FileCommit(Guid TransferId) : FileTransferMessage(TransferId);
+
+/// <summary>Nadawca zrezygnował: odbiorca usuwa częściowy plik.</summary>
+public sealed record FileCancel(Guid TransferId) : FileTransferMessage(TransferId);

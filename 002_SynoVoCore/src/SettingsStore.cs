@@ -6,7 +6,7 @@ public sealed class AppSettings
 {
     public string DisplayName { get; set; } = "";
     public string SignalHost { get; set; } = "203.0.113.10";
-    public QualityProfile Profile { get; set; } = QualityProfile.Balance;
+    public QualityProfile Profile { get; set; } = QualityProfile.Balanced;
     public int MaxFps { get; set; } = 30;
     public ResolutionCap Resolution { get; set; } = ResolutionCap.P1080;
     public bool AutoStart { get; set; }

@@ -19,7 +19,7 @@ public enum TileFormat : byte
     Jpeg = 1,
 
     /// <summary><c>w * h * 4</c> bytes of uncompressed pixels.</summary>
-    Raw = 2,
+    RawBgra = 2,
 
     /// <summary>One ARGB colour; the body is those four bytes.</summary>
     Solid = 3,

@@ -111,7 +111,7 @@ public sealed record TileFrame(int Width, int Height, bool Reset,
             if (format switch
                 {
                     TileFormat.Jpeg => length == 0,
-                    TileFormat.Raw => length != rect.Area * 4L,
+                    TileFormat.RawBgra => length != rect.Area * 4L,
                     TileFormat.Solid => length != 4,
                     _ => true,
                 })
