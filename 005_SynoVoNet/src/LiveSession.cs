@@ -70,7 +70,7 @@ public sealed partial class LiveSession : IAsyncDisposable
     public string SessionId { get; }
     public string IncomingDirectory { get; }
     public Func<CancellationToken, Task>? NotifyEnded { get; init; }
-    public string PathLabel => _link.Path == PathKind.Direct ? "Bezpośrednio" : "Przez serwer";
+    public string PathLabel => _link.Path == SessionPathKind.Direct ? "Bezpośrednio" : "Przez serwer";
 
     public ChannelReader<SessionItem> Items => _items.Reader;
     public bool IsEnded => Volatile.Read(ref _disposed) != 0;
@@ -108,17 +108,17 @@ public sealed partial class LiveSession : IAsyncDisposable
         catch (TimeoutException) { return null; }
     }
 
-    public Task SendClipboardAsync(string text, CancellationToken cancellationToken)
+    public Task SendClipboardAsync(string text, CancellationToken cancellationToken = default)
         => SendReliableAsync(ClipboardChannel, JsonSerializer.SerializeToUtf8Bytes(new { type = "text", text }), cancellationToken);
 
-    public Task SendInputAsync(int virtualKey, int scanCode, bool down, CancellationToken cancellationToken)
+    public Task SendInputAsync(int virtualKey, int scanCode, bool down, CancellationToken cancellationToken = default)
         => SendReliableAsync(InputChannel, JsonSerializer.SerializeToUtf8Bytes(new { t = "k", vk = virtualKey, scan = scanCode, down }), cancellationToken);
 
     /// <summary>Pointer moves ride the unreliable pointer channel once both peers negotiated
     /// channels; every sample carries an absolute position, so a lost one is corrected by the
     /// next. Every other action stays on the reliable input channel, as does every sample with
     /// an older peer.</summary>
-    public Task SendPointerAsync(double x, double y, PointerAction action, int button, int delta, CancellationToken cancellationToken)
+    public Task SendPointerAsync(double x, double y, PointerAction action, int button = 0, int delta = 0, CancellationToken cancellationToken = default)
     {
         long sequence = Interlocked.Increment(ref _pointerSequence);
         // Coordinates are normalized to the range 0 to 1. The sequence number increases across
@@ -129,16 +129,16 @@ public sealed partial class LiveSession : IAsyncDisposable
             : SendReliableAsync(InputChannel, payload, cancellationToken);
     }
 
-    public Task SendInputReleaseAsync(CancellationToken cancellationToken)
+    public Task SendInputReleaseAsync(CancellationToken cancellationToken = default)
         => SendControlAsync(new { op = "input.release" }, cancellationToken);
 
-    public Task SendSasAsync(CancellationToken cancellationToken)
+    public Task SendSasAsync(CancellationToken cancellationToken = default)
         => SendControlAsync(new { op = "sas" }, cancellationToken);
 
     public Task SendSasResultAsync(bool ok, string? error, CancellationToken cancellationToken)
         => SendControlAsync(new { op = "sas.result", ok, error }, cancellationToken);
 
-    public Task SendQualityAsync(QualityProfile profile, int maxFps, ResolutionCap resolution, CancellationToken cancellationToken)
+    public Task SendQualityAsync(QualityProfile profile, int maxFps, ResolutionCap resolution, CancellationToken cancellationToken = default)
         => SendControlAsync(new { op = "quality", profile = (int)profile, fps = maxFps, resolution = (int)resolution }, cancellationToken);
 
     public Task SendInputStatsAsync(InputStatsItem stats, CancellationToken cancellationToken)
@@ -401,7 +401,7 @@ public sealed partial class LiveSession : IAsyncDisposable
         if (frame.Channel == VideoAckChannel)
         {
             VideoAck ack = default;
-            if (VideoAck.TryDecode(frame.Payload, ref ack)) VideoAckReceived?.Invoke(ack);
+            if (VideoAck.TryDecode(frame.Payload, out ack)) VideoAckReceived?.Invoke(ack);
             return;
         }
         // File data is ignored until the partner has said hello.
