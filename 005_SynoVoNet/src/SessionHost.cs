@@ -329,6 +329,8 @@ public sealed class SessionHost : IAsyncDisposable
         }
 
         Status = "in_session";
+        _recent.Touch(new RecentSession(target.FingerprintPrefix, alias ?? "", "", DateTimeOffset.UtcNow, "control"));
+        _recentStore.Save(Path.Combine(_directory, "recent.json"), _recent);
         return new SessionOutcome(session, null);
     }
 
