@@ -1,0 +1,42 @@
+using System.Diagnostics;
+
+namespace SynoVo.Tests;
+
+/// <summary>coturn and the stand-in signalling server (stubs/SignalServer, as the solution builds
+/// it) on 127.0.0.1, each with a port of its own.</summary>
+public sealed class SignalServer : IDisposable
+{
+    private readonly Process _process;
+
+    public SignalServer()
+    {
+        var port = TurnRelay.FreeUdpPort();
+        // The test assembly lies in tests/SynoVo.Tests/bin/<configuration>/net10.0.
+        var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+        var configuration = output.Parent!.Name;
+        var stub = output;
+        while (!Directory.Exists(Path.Combine(stub.FullName, "stubs"))) stub = stub.Parent!;
+        var dll = Path.Combine(stub.FullName, "stubs", "SignalServer", "bin", configuration, "net10.0", "SignalServer.dll");
+        _process = Process.Start(new ProcessStartInfo("dotnet",
+            $"{dll} --listen http://127.0.0.1:{port} --turn {Relay.Url} --secret {TurnRelay.Secret}")
+        { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        var ready = new TaskCompletionSource();
+        _process.OutputDataReceived += (_, line) => { if (line.Data?.StartsWith("listening on") == true) ready.TrySetResult(); };
+        _process.BeginOutputReadLine();
+        _process.BeginErrorReadLine();
+        ready.Task.Wait(TimeSpan.FromSeconds(20));
+        Uri = new Uri($"ws://127.0.0.1:{port}/v1/ws");
+    }
+
+    public TurnRelay Relay { get; } = new();
+
+    public Uri Uri { get; }
+
+    public void Dispose()
+    {
+        _process.Kill();
+        _process.WaitForExit();
+        _process.Dispose();
+        Relay.Dispose();
+    }
+}
