@@ -71,6 +71,7 @@ public sealed partial class LiveSession : IAsyncDisposable
     public string IncomingDirectory { get; }
     public Func<CancellationToken, Task>? NotifyEnded { get; init; }
     public string PathLabel => _link.Path == SessionPathKind.Direct ? "Bezpośrednio" : "Przez serwer";
+    public SessionPathKind Path => _link.Path;
 
     public ChannelReader<SessionItem> Items => _items.Reader;
     public bool IsEnded => Volatile.Read(ref _disposed) != 0;

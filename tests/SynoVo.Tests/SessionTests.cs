@@ -23,7 +23,7 @@ public sealed class SessionTests(TurnRelay relay) : IClassFixture<TurnRelay>, IA
     private static IPEndPoint Local(UdpClient udp) => new(IPAddress.Loopback, ((IPEndPoint)udp.Client.LocalEndPoint!).Port);
 
     /// <summary>Two sessions joined by DirectConnect on loopback, each told the other's address.</summary>
-    private async Task<(LiveSession Viewer, LiveSession Host)> PairAsync(TimeSpan? idle = null)
+    internal async Task<(LiveSession Viewer, LiveSession Host)> PairAsync(TimeSpan? idle = null)
     {
         using var viewerKey = new EphemeralIdentity();
         using var hostKey = new EphemeralIdentity();
