@@ -44,7 +44,7 @@ public partial class RemoteWindow : Window
         _log = log;
         Title = "SynoVo – " + title;
         PathText.Text = session.PathLabel;
-        _clipboard = new ClipboardBridge(session, Dispatcher, _ => { });
+        _clipboard = new ClipboardBridge(session, Dispatcher);
         _send = new FileSendJob(session, log, Dispatcher);
         _stats = new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background,
             (_, _) => UpdateStats(), Dispatcher);
