@@ -18,16 +18,17 @@ public sealed class SessionHostTests(SignalServer server) : IClassFixture<Signal
     }
 
     private async Task<SessionHost> StartAsync(string name, AppSettings? settings = null,
-        bool accept = true, bool advertiseClosedPort = false, bool allowDirect = true, bool userSession = true)
+        bool accept = true, bool advertiseClosedPort = false, bool allowDirect = true, bool userSession = true,
+        IClock? clock = null)
     {
         var directory = Path.Combine(_root, name);
         if (settings is not null) new SettingsStore().Save(Path.Combine(directory, "settings.json"), settings);
-        var host = new SessionHost(directory, server.Uri, name)
+        var host = new SessionHost(directory, server.Uri, name, clock)
         {
             AdvertiseClosedPort = advertiseClosedPort,
             AllowDirect = allowDirect,
             UserSessionActive = userSession,
-            IncomingPrompt = (_, _) => Task.FromResult(accept),
+            IncomingPrompt = clock is null ? (_, _) => Task.FromResult(accept) : null,
         };
         _hosts.Add(host);
         await host.StartAsync(default);
@@ -68,6 +69,28 @@ public sealed class SessionHostTests(SignalServer server) : IClassFixture<Signal
         Assert.Equal(("partner odrzucił", null), (outcome.Error, outcome.Session));
         Assert.Null(await b.IncomingConnected);
         Assert.Equal(userSession ? null : "brak sesji użytkownika", b.LastError);
+    }
+
+    /// <summary>Without a prompt the request waits for Accept, and is refused when the wait runs out.</summary>
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task WithoutAPromptTheRequestWaitsForAccept(bool accept)
+    {
+        var b = await StartAsync("B", clock: accept ? new SystemClock() : new InstantClock());
+        var a = await StartAsync("A");
+        var outcome = a.ConnectAsync(b.Id, null, default);
+        if (accept)
+        {
+            while (!b.IsAwaitingAccept) await Task.Delay(10);
+            b.Accept();
+        }
+        Assert.Equal(accept, (await outcome).Session is not null);
+    }
+
+    private sealed class InstantClock : IClock
+    {
+        public Task Delay(TimeSpan delay, CancellationToken cancellationToken) => Task.CompletedTask;
     }
 
     [Fact]

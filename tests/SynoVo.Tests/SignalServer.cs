@@ -17,14 +17,8 @@ public sealed class SignalServer : IDisposable
         var stub = output;
         while (!Directory.Exists(Path.Combine(stub.FullName, "stubs"))) stub = stub.Parent!;
         var dll = Path.Combine(stub.FullName, "stubs", "SignalServer", "bin", configuration, "net10.0", "SignalServer.dll");
-        _process = Process.Start(new ProcessStartInfo("dotnet",
-            $"{dll} --listen http://127.0.0.1:{port} --turn {Relay.Url} --secret {TurnRelay.Secret}")
-        { RedirectStandardOutput = true, RedirectStandardError = true })!;
-        var ready = new TaskCompletionSource();
-        _process.OutputDataReceived += (_, line) => { if (line.Data?.StartsWith("listening on") == true) ready.TrySetResult(); };
-        _process.BeginOutputReadLine();
-        _process.BeginErrorReadLine();
-        ready.Task.Wait(TimeSpan.FromSeconds(20));
+        _process = TurnRelay.StartAndWait("dotnet",
+            $"{dll} --listen http://127.0.0.1:{port} --turn {Relay.Url} --secret {TurnRelay.Secret}", "listening on");
         Uri = new Uri($"ws://127.0.0.1:{port}/v1/ws");
     }
 

@@ -15,17 +15,23 @@ public sealed class TurnRelay : IDisposable
     public TurnRelay()
     {
         Port = FreeUdpPort();
-        _process = Process.Start(new ProcessStartInfo("turnserver",
+        _process = StartAndWait("turnserver",
             $"-n --listening-ip=127.0.0.1 --listening-port={Port} --relay-ip=127.0.0.1 --min-port=49152 --max-port=49400 " +
             $"--use-auth-secret --static-auth-secret={Secret} --realm=synovo.test --allow-loopback-peers " +
-            "--no-cli --no-tls --no-dtls --no-tcp --log-file=stdout")
-        { RedirectStandardOutput = true, RedirectStandardError = true })!;
-        // coturn says so once its listeners are set up.
+            "--no-cli --no-tls --no-dtls --no-tcp --log-file=stdout", "Total General servers");
+    }
+
+    /// <summary>Starts a server and waits until it prints the line that says it is ready.</summary>
+    internal static Process StartAndWait(string program, string arguments, string readyLine)
+    {
+        var process = Process.Start(new ProcessStartInfo(program, arguments)
+            { RedirectStandardOutput = true, RedirectStandardError = true })!;
         var ready = new TaskCompletionSource();
-        _process.OutputDataReceived += (_, line) => { if (line.Data?.Contains("Total General servers") == true) ready.TrySetResult(); };
-        _process.BeginOutputReadLine();
-        _process.BeginErrorReadLine();
-        ready.Task.Wait(TimeSpan.FromSeconds(10));
+        process.OutputDataReceived += (_, line) => { if (line.Data?.Contains(readyLine) == true) ready.TrySetResult(); };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        ready.Task.Wait(TimeSpan.FromSeconds(20));
+        return process;
     }
 
     public int Port { get; }
