@@ -1,5 +1,4 @@
 using System.Net;
-using System.Reflection;
 using System.Security.Cryptography;
 using SynoVo.Core;
 using SynoVo.Net;
@@ -236,8 +235,6 @@ public sealed class NetRulesTests
         foreach (var text in new[] { IceCandidate.Format("host", endPoint, 1), "junk", IceCandidate.Format("host", endPoint, 1),
                      IceCandidate.Format("relay", endPoint, int.MaxValue) })
             peers.Add(text);
-        // Snapshot is internal to SynoVo.Net; it is what DirectConnect and RelayConnect read.
-        var snapshot = typeof(PeerList).GetMethod("Snapshot", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(peers, null);
-        Assert.Equal([new("host", endPoint, 1), new IceCandidate("relay", endPoint, int.MaxValue)], (IReadOnlyList<IceCandidate>)snapshot!);
+        Assert.Equal([new("host", endPoint, 1), new IceCandidate("relay", endPoint, int.MaxValue)], peers.Snapshot());
     }
 }
