@@ -44,7 +44,7 @@ public sealed class SessionHostTests(SignalServer server) : IClassFixture<Signal
         var incoming = await b.IncomingConnected;
 
         Assert.Null(outcome.Error);
-        Assert.Equal(SessionPathKind.Direct, SessionPathKindOf(outcome.Session!));
+        Assert.Equal(SessionPathKind.Direct, outcome.Session!.Path);
         Assert.Equal("A ogląda ten ekran", b.Notice!.Title);
         await outcome.Session!.SendClipboardAsync("tekst");
         Assert.Equal("tekst", (await SessionTests.NextAsync<ClipboardItem>(incoming!)).Text);
@@ -118,7 +118,7 @@ public sealed class SessionHostTests(SignalServer server) : IClassFixture<Signal
         var b = await StartAsync("B", allowDirect: false);
         var a = await StartAsync("A", advertiseClosedPort: true);
         var outcome = await a.ConnectAsync(b.Id, null, default);
-        Assert.Equal(SessionPathKind.Relay, SessionPathKindOf(outcome.Session!));
+        Assert.Equal(SessionPathKind.Relay, outcome.Session!.Path);
         await outcome.Session!.SendClipboardAsync("relay");
         Assert.Equal("relay", (await SessionTests.NextAsync<ClipboardItem>((await b.IncomingConnected)!)).Text);
     }
@@ -131,7 +131,4 @@ public sealed class SessionHostTests(SignalServer server) : IClassFixture<Signal
         await first.DisposeAsync();
         Assert.Equal(id, (await StartAsync("A")).Id);
     }
-
-    private static SessionPathKind SessionPathKindOf(LiveSession session) =>
-        session.PathLabel == "Bezpośrednio" ? SessionPathKind.Direct : SessionPathKind.Relay;
 }
