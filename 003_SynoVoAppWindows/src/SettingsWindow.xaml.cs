@@ -93,7 +93,8 @@ public partial class SettingsWindow : Window
                 "SynoVo", MessageBoxButton.OKCancel, MessageBoxImage.Warning);
             // Cancelling leaves unattended access off, and the checkbox is reset to the model so
             // the window shows what was kept.
-            _model.SetUnattended(true, result == MessageBoxResult.OK);
+            if (result == MessageBoxResult.OK)
+                _model.SetUnattended(true, true);
             Unattended.IsChecked = _model.Unattended;
         }
         else if (Unattended.IsChecked != true)
