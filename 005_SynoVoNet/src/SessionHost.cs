@@ -318,10 +318,20 @@ public sealed class SessionHost : IAsyncDisposable
         }
 
         Status = "connecting";
-        var session = await CompleteAsync(sessionId, self,
-            accept.Fingerprint, asHost: true, target.FormattedSixes,
-            alias ?? target.FormattedSixes, alias, credentials,
-            cancellationToken).ConfigureAwait(false);
+        LiveSession? session;
+        try
+        {
+            session = await CompleteAsync(sessionId, self,
+                accept.Fingerprint, asHost: true, target.FormattedSixes,
+                alias ?? target.FormattedSixes, alias, credentials,
+                cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception)
+        {
+            // The registration still holds, unless the pump has meanwhile gone offline.
+            if (Status == "connecting") Status = "online";
+            throw;
+        }
         if (session == null)
         {
             await EndQuietAsync(sessionId, "failed").ConfigureAwait(false);
@@ -516,7 +526,12 @@ public sealed class SessionHost : IAsyncDisposable
             IncomingDirectory ?? Path.Combine(_directory, "incoming"),
             Display, hostName)
         {
-            NotifyEnded = _ => EndQuietAsync(sessionId, session?.EndReason ?? "user")
+            NotifyEnded = _ =>
+            {
+                // Only an outgoing session sets "in_session"; the pump's "offline" is kept.
+                if (Status == "in_session") Status = "online";
+                return EndQuietAsync(sessionId, session?.EndReason ?? "user");
+            }
         };
         // Active is set before StartAsync, so a peer's session.end can reach the session while it
         // is still starting.

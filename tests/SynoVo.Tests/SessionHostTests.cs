@@ -51,8 +51,11 @@ public sealed class SessionHostTests(SignalServer server) : IClassFixture<Signal
         var recent = JsonSerializer.Deserialize<List<RecentSession>>(File.ReadAllText(Path.Combine(_root, "A", "recent.json")))!;
         Assert.Equal((b.Id, "Biuro"), (recent[0].Id, recent[0].Alias));
 
-        // Ending on one side ends the other's session through signalling.
+        // Ending on one side ends the other's session through signalling, and the viewer is
+        // online again.
+        Assert.Equal("in_session", a.Status);
         await outcome.Session.DisposeAsync();
+        Assert.Equal("online", a.Status);
         await Task.WhenAny(incoming!.Items.Completion, Task.Delay(TimeSpan.FromSeconds(10)));
         Assert.Equal("peer", incoming.EndReason);
     }
