@@ -88,10 +88,11 @@ public sealed class ScreenStreamerTests : IAsyncLifetime
             keyframes[id - 1] = video.Keyframe;
             if (ack) await viewer.SendVideoAckAsync(id, default);
         }
-        // Unanswered, four frames fill the way; each later one waits for an earlier one to count
-        // as lost and so goes as a whole picture.
-        bool[] expected = ack ? [false, false] : [true, true];
-        Assert.Equal(expected, keyframes[4..]);
+        // Unanswered, four frames fill the way, so frame 5 waits for an earlier one to count as
+        // lost and goes as a whole picture. Frame 6 may go as a change: all four can count as lost
+        // in one collection.
+        Assert.Equal(!ack, keyframes[4]);
+        if (ack) Assert.False(keyframes[5]);
     }
 
     [Theory]
