@@ -45,57 +45,69 @@ public sealed class DxgiScreenGrab : IDuplicationGrab
 
     private DxgiScreenGrab()
     {
-        var factoryId = typeof(Interop.IDXGIFactory1).GUID;
-        // Any failing HRESULT is turned into a COMException, and TryCreate turns that into an
-        // error text.
-        Check(Interop.CreateDXGIFactory1(in factoryId, out _factory), "CreateDXGIFactory1");
-
-        var (adapter, output, description) = FindPrimary(_factory);
-        _adapter = adapter;
-        if (description.Rotation is not (RotationUnspecified or RotationIdentity))
+        Interop.IDXGIOutput? output = null;
+        try
         {
-            throw new NotSupportedException("Ekran jest obrócony; DXGI nie jest używane.");
+            var factoryId = typeof(Interop.IDXGIFactory1).GUID;
+            // Any failing HRESULT is turned into a COMException, and TryCreate turns that into an
+            // error text.
+            Check(Interop.CreateDXGIFactory1(in factoryId, out _factory), "CreateDXGIFactory1");
+
+            (var adapter, output, var description) = FindPrimary(_factory);
+            _adapter = adapter;
+            if (description.Rotation is not (RotationUnspecified or RotationIdentity))
+            {
+                throw new NotSupportedException("Ekran jest obrócony; DXGI nie jest używane.");
+            }
+
+            Check(Interop.D3D11CreateDevice(_adapter, DriverTypeUnknown, IntPtr.Zero, 0, IntPtr.Zero, 0, SdkVersion,
+                out _device, out _, out _context), "D3D11CreateDevice");
+            // A failed cast of an output that does not support IDXGIOutput1 raises
+            // InvalidCastException, which TryCreate catches.
+            _output = (Interop.IDXGIOutput1)output;
+            Check(_output.DuplicateOutput(_device, out _duplication), "DuplicateOutput");
+            _duplication.GetDesc(out var duplication);
+            Width = (int)duplication.ModeDesc.Width;
+            Height = (int)duplication.ModeDesc.Height;
+            Name = description.DeviceName;
+
+            // The size GDI reports must match the duplicated mode, so that coordinates agree between
+            // the two paths.
+            var (screenWidth, screenHeight) = GdiScreenGrab.PrimarySize();
+            if (duplication.ModeDesc.Format != FormatBgra8)
+            {
+                throw new NotSupportedException(
+                    $"Pulpit w formacie {duplication.ModeDesc.Format}, nie 8-bitowy BGRA; DXGI nie jest używane.");
+            }
+            if (Width != screenWidth || Height != screenHeight)
+            {
+                throw new NotSupportedException(
+                    $"DXGI podaje {Width}×{Height}, a ekran ma {screenWidth}×{screenHeight}; DXGI nie jest używane.");
+            }
+
+            var stagingDescription = new Interop.Texture2DDesc
+            {
+                Width = (uint)Width,
+                Height = (uint)Height,
+                MipLevels = 1,
+                ArraySize = 1,
+                Format = FormatBgra8,
+                SampleCount = 1,
+                Usage = UsageStaging,
+                CpuAccessFlags = CpuAccessRead,
+            };
+            // The staging texture is readable by the CPU; frames are copied into it because the
+            // acquired frame cannot be mapped directly.
+            Check(_device.CreateTexture2D(in stagingDescription, IntPtr.Zero, out _staging), "CreateTexture2D");
         }
-
-        Check(Interop.D3D11CreateDevice(_adapter, DriverTypeUnknown, IntPtr.Zero, 0, IntPtr.Zero, 0, SdkVersion,
-            out _device, out _, out _context), "D3D11CreateDevice");
-        // A failed cast of an output that does not support IDXGIOutput1 raises
-        // InvalidCastException, which TryCreate catches.
-        _output = (Interop.IDXGIOutput1)output;
-        Check(_output.DuplicateOutput(_device, out _duplication), "DuplicateOutput");
-        _duplication.GetDesc(out var duplication);
-        Width = (int)duplication.ModeDesc.Width;
-        Height = (int)duplication.ModeDesc.Height;
-        Name = description.DeviceName;
-
-        // The size GDI reports must match the duplicated mode, so that coordinates agree between
-        // the two paths.
-        var (screenWidth, screenHeight) = GdiScreenGrab.PrimarySize();
-        if (duplication.ModeDesc.Format != FormatBgra8)
+        catch
         {
-            throw new NotSupportedException(
-                $"Pulpit w formacie {duplication.ModeDesc.Format}, nie 8-bitowy BGRA; DXGI nie jest używane.");
+            // The caller never gets the object to dispose, so what was created before the failure
+            // is released here; the output is released by Dispose once it is held as _output.
+            if (_output == null) Release(output);
+            Dispose();
+            throw;
         }
-        if (Width != screenWidth || Height != screenHeight)
-        {
-            throw new NotSupportedException(
-                $"DXGI podaje {Width}×{Height}, a ekran ma {screenWidth}×{screenHeight}; DXGI nie jest używane.");
-        }
-
-        var stagingDescription = new Interop.Texture2DDesc
-        {
-            Width = (uint)Width,
-            Height = (uint)Height,
-            MipLevels = 1,
-            ArraySize = 1,
-            Format = FormatBgra8,
-            SampleCount = 1,
-            Usage = UsageStaging,
-            CpuAccessFlags = CpuAccessRead,
-        };
-        // The staging texture is readable by the CPU; frames are copied into it because the
-        // acquired frame cannot be mapped directly.
-        Check(_device.CreateTexture2D(in stagingDescription, IntPtr.Zero, out _staging), "CreateTexture2D");
     }
 
     public int Width { get; }

@@ -11,7 +11,7 @@ public static class SignalEndpoint
     public static bool TryCreate(string? hostOrUrl, out Uri uri)
     {
         // The default address is assigned first so the out value is set even when parsing fails.
-        uri = new Uri($"ws://{DefaultHost}:{DefaultPort}/v1/ws");
+        uri = new Uri($"wss://{DefaultHost}:{DefaultPort}/v1/ws");
         var normalized = hostOrUrl?.Trim() ?? "";
         if (normalized.Length == 0) return false;
         if (normalized.Contains("://", StringComparison.Ordinal))
@@ -38,7 +38,8 @@ public static class SignalEndpoint
             host = normalized[1..close];
             var suffix = normalized[(close + 1)..];
             if (suffix.Length > 0 &&
-                (!suffix.StartsWith(':') || !int.TryParse(suffix[1..], out port))) return false;
+                (!suffix.StartsWith(':') || !int.TryParse(suffix[1..], out port) || port is < 1 or > 65535))
+                return false;
         }
         else if (!IPAddress.TryParse(normalized, out var literal) ||
                  literal.AddressFamily != AddressFamily.InterNetworkV6)
@@ -61,7 +62,9 @@ public static class SignalEndpoint
             address.AddressFamily == AddressFamily.InterNetworkV6
             ? $"[{address}]"
             : host;
-        return Uri.TryCreate($"ws://{formattedHost}:{port}/v1/ws", UriKind.Absolute, out uri);
+        // The TLS port takes the encrypted scheme; any other port is plain, as a local server is.
+        var scheme = port == DefaultPort ? "wss" : "ws";
+        return Uri.TryCreate($"{scheme}://{formattedHost}:{port}/v1/ws", UriKind.Absolute, out uri);
     }
 
     public static string DisplayHost(string? hostOrUrl)

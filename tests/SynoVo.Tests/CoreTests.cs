@@ -49,12 +49,12 @@ public class DeskIdTests
 public class SignalEndpointTests
 {
     [Theory]
-    [InlineData("127.0.0.1", "ws://127.0.0.1:443/v1/ws", "127.0.0.1")]
+    [InlineData("127.0.0.1", "wss://127.0.0.1/v1/ws", "127.0.0.1")]
     [InlineData(" localhost:8080 ", "ws://localhost:8080/v1/ws", "localhost:8080")]
-    [InlineData("example.org", "ws://example.org:443/v1/ws", "example.org")]
+    [InlineData("example.org", "wss://example.org/v1/ws", "example.org")]
     [InlineData("[::1]:8443", "ws://[::1]:8443/v1/ws", "[::1]:8443")]
-    [InlineData("[::1]", "ws://[::1]:443/v1/ws", "[::1]")]
-    [InlineData("::1", "ws://[::1]:443/v1/ws", "[::1]")]
+    [InlineData("[::1]", "wss://[::1]/v1/ws", "[::1]")]
+    [InlineData("::1", "wss://[::1]/v1/ws", "[::1]")]
     [InlineData("ws://127.0.0.1:5000", "ws://127.0.0.1:5000/v1/ws", "127.0.0.1:5000")]
     [InlineData("wss://example.org/", "wss://example.org/v1/ws", "example.org")]
     [InlineData("wss://example.org:8443/custom", "wss://example.org:8443/custom", "example.org:8443")]
@@ -80,7 +80,7 @@ public class SignalEndpointTests
     public void TryCreate_rejects_bad_input_and_leaves_the_default(string? input)
     {
         Assert.False(SignalEndpoint.TryCreate(input, out var uri));
-        Assert.Equal($"ws://{SignalEndpoint.DefaultHost}:{SignalEndpoint.DefaultPort}/v1/ws", uri.AbsoluteUri);
+        Assert.Equal($"wss://{SignalEndpoint.DefaultHost}/v1/ws", uri.AbsoluteUri);
         Assert.Equal(SignalEndpoint.DefaultHost, SignalEndpoint.DisplayHost(input));
     }
 }
