@@ -56,9 +56,11 @@ public static class FileSending
     }
 
     /// <summary>
-    /// Polish plural forms: 1 plik, 2 to 4 pliki, 5 and over plików; e.g. 22 gives plików here.
+    /// Polish plural forms: 1 plik; pliki when the count ends in 2 to 4 but not in 12 to 14, e.g.
+    /// 2, 23 or 104; plików for the rest, e.g. 5, 12 or 25.
     /// </summary>
-    private static string Plural(int count) => count == 1 ? "plik" : count >= 5 ? "plików" : "pliki";
+    internal static string Plural(int count) => count == 1 ? "plik"
+        : count % 10 is >= 2 and <= 4 && count % 100 is not (>= 12 and <= 14) ? "pliki" : "plików";
 
     private static IReadOnlyList<string> PickFiles(Window owner)
     {

@@ -406,11 +406,12 @@ public partial class RemoteWindow : Window
         {
             await _session.SendSasAsync();
         }
-        catch (OperationCanceledException)
+        catch (Exception ex)
         {
-            // The button is enabled again only on cancellation. After a successful send it stays
-            // disabled until OnSasResult handles the host's answer.
+            // The button is enabled again when the send is cancelled or fails. After a successful
+            // send it stays disabled until OnSasResult handles the host's answer.
             SasButton.IsEnabled = true;
+            if (ex is not OperationCanceledException) StatusLine.Text = "Ctrl+Alt+Del nieudane: " + ex.Message;
         }
     }
 
@@ -492,7 +493,7 @@ public partial class RemoteWindow : Window
         // The first file names the target folder. Later ones show a running count.
         StatusLine.Text = _received == 1
             ? $"Odebrano plik {name} ({Format.Size(saved.Size)}) do {_session.IncomingDirectory}."
-            : $"Odebrano {_received} plików od partnera, ostatni {name} ({Format.Size(saved.Size)}).";
+            : $"Odebrano {_received} {FileSending.Plural(_received)} od partnera, ostatni {name} ({Format.Size(saved.Size)}).";
         _log.Write($"Odebrano plik {saved.Path} ({saved.Size} B).");
     }
 
