@@ -206,8 +206,9 @@ public sealed class VideoFlowControl
             {
                 fits = false;
             }
-            // Recording that sending was held back is what later allows the window to grow.
-            if (!fits) _limited = true;
+            // Recording that the byte window held sending back is what later allows the window to
+            // grow; the frame cap and the apply rule do not count.
+            if (_unconfirmed.Count > 0 && _inTransit >= _window) _limited = true;
             return fits;
         }
     }

@@ -81,14 +81,20 @@ public class FlowTests
         flow.OnAck(new VideoAck(1, 1, 0), At(50));
         Assert.Equal((VideoFlowControl.InitialWindow, TimeSpan.FromMilliseconds(50)), (flow.Window, flow.RoundTrip));
 
+        // Held back by the frame cap alone, far below the window: no growth.
         for (uint id = 2; id <= 5; id++) flow.OnSent(id, 1000, At(100));
         Assert.False(flow.CanSend(At(100)));
         flow.OnAck(new VideoAck(5, 5, 0b111), At(150));
-        var grown = VideoFlowControl.InitialWindow + (16 * 1024);
+        Assert.Equal((VideoFlowControl.InitialWindow, 0L), (flow.Window, flow.BytesInTransit));
+
+        flow.OnSent(6, (int)VideoFlowControl.InitialWindow, At(200));
+        Assert.False(flow.CanSend(At(200)));
+        flow.OnAck(new VideoAck(6, 6, 0), At(250));
+        var grown = 2 * VideoFlowControl.InitialWindow;
         Assert.Equal((grown, 0L), (flow.Window, flow.BytesInTransit));
 
-        flow.OnSent(6, 1000, At(200));
-        flow.OnAck(new VideoAck(6, 6, ulong.MaxValue), At(400));
+        flow.OnSent(7, 1000, At(300));
+        flow.OnAck(new VideoAck(7, 7, ulong.MaxValue), At(500));
         Assert.Equal((long)(grown * 0.8), flow.Window);
     }
 
