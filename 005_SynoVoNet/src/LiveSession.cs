@@ -219,9 +219,11 @@ public sealed partial class LiveSession : IAsyncDisposable
             await SendFileMessageAsync(new FileCommit(id), cancellationToken).ConfigureAwait(false);
             return await WaitDeliveryAsync(id, relativePath, delivery.Task, cancellationToken).ConfigureAwait(false);
         }
-        catch (OperationCanceledException) when (!IsEnded)
+        catch (Exception error) when (error is OperationCanceledException or IOException && !IsEnded)
         {
-            // CancellationToken.None is used because the caller's token has already fired.
+            // A cancelled send, a failed read or a stream that ended early all leave the receiver
+            // waiting, so it is told to drop the file. CancellationToken.None is used because the
+            // caller's token may already have fired.
             await SendFileMessageAsync(new FileCancel(id), CancellationToken.None).ConfigureAwait(false);
             throw;
         }

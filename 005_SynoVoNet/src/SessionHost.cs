@@ -312,6 +312,12 @@ public sealed class SessionHost : IAsyncDisposable
             credentials = await _turnWait!.Task.WaitAsync(AcceptWait, cancellationToken)
                 .ConfigureAwait(false);
         }
+        catch (TimeoutException)
+        {
+            // The partner has accepted and waits for this side, so it is told the attempt failed.
+            await EndQuietAsync(sessionId, "failed").ConfigureAwait(false);
+            return Fail("sieć");
+        }
         finally
         {
             _turnWait = null;
@@ -326,11 +332,17 @@ public sealed class SessionHost : IAsyncDisposable
                 alias ?? target.FormattedSixes, alias, credentials,
                 cancellationToken).ConfigureAwait(false);
         }
-        catch (Exception)
+        catch (OperationCanceledException)
         {
             // The registration still holds, unless the pump has meanwhile gone offline.
             if (Status == "connecting") Status = "online";
             throw;
+        }
+        catch (Exception error)
+        {
+            // Like a session that could not be made: the partner is told, and the attempt fails.
+            await EndQuietAsync(sessionId, "failed").ConfigureAwait(false);
+            return Fail(error.Message);
         }
         if (session == null)
         {
@@ -361,6 +373,7 @@ public sealed class SessionHost : IAsyncDisposable
                 // Only the first result completes _incoming. Later requests report through the
                 // IncomingSession event only.
                 _incoming.TrySetResult(null);
+                IncomingSession?.Invoke(null);
                 return;
             }
 
@@ -378,10 +391,11 @@ public sealed class SessionHost : IAsyncDisposable
                 else
                 {
                     // While the gate is set, IsAwaitingAccept is true and Accept and Reject reach
-                    // it.
+                    // it. It is cleared once the wait has its answer.
                     _pendingGate = new AcceptGate(_clock);
                     accepted = await _pendingGate.WaitAsync(AcceptWait, cancellationToken)
                         .ConfigureAwait(false);
+                    _pendingGate = null;
                 }
 
                 if (!accepted)
@@ -466,31 +480,40 @@ public sealed class SessionHost : IAsyncDisposable
         {
             return null;
         }
-        // In this mode a single fixed host candidate is sent instead of the local addresses. The
-        // direct attempt below is also skipped.
-        if (AdvertiseClosedPort)
+        EncryptedDatagramLink? link = null;
+        try
         {
-            await _signal.SendCandidateAsync(sessionId,
-                IceCandidate.Format("host",
-                    new IPEndPoint(IPAddress.Parse("203.0.113.5"), 9), 1), cancellationToken)
-                .ConfigureAwait(false);
-        }
-        else
-        {
-            foreach (var host in LocalAddresses.Advertise(true))
+            // In this mode a single fixed host candidate is sent instead of the local addresses. The
+            // direct attempt below is also skipped.
+            if (AdvertiseClosedPort)
             {
                 await _signal.SendCandidateAsync(sessionId,
-                    IceCandidate.Format("host", new IPEndPoint(host, localPort), 1),
+                    IceCandidate.Format("host",
+                        new IPEndPoint(IPAddress.Parse("203.0.113.5"), 9), 1), cancellationToken)
+                    .ConfigureAwait(false);
+            }
+            else
+            {
+                foreach (var host in LocalAddresses.Advertise(true))
+                {
+                    await _signal.SendCandidateAsync(sessionId,
+                        IceCandidate.Format("host", new IPEndPoint(host, localPort), 1),
+                        cancellationToken).ConfigureAwait(false);
+                }
+            }
+
+            if (AllowDirect && !AdvertiseClosedPort)
+            {
+                link = await DirectConnect.TryAsync(
+                    udp, Peers, self, peerFingerprint, DirectBudget,
                     cancellationToken).ConfigureAwait(false);
             }
         }
-
-        EncryptedDatagramLink? link = null;
-        if (AllowDirect && !AdvertiseClosedPort)
+        catch (Exception)
         {
-            link = await DirectConnect.TryAsync(
-                udp, Peers, self, peerFingerprint, DirectBudget,
-                cancellationToken).ConfigureAwait(false);
+            // A failed or cancelled send or direct attempt leaves the socket unused.
+            udp.Dispose();
+            throw;
         }
 
         // The UDP socket is disposed only when the direct attempt gave no link. A direct link
@@ -499,7 +522,8 @@ public sealed class SessionHost : IAsyncDisposable
         {
             udp.Dispose();
             // The --turn address takes precedence over the URLs from signalling. If neither gives
-            // an IP endpoint, an IOException is thrown, which the incoming handler catches.
+            // an IP endpoint, an IOException is thrown, which ConnectAsync and the incoming
+            // handler catch.
             var turnAddress = TurnOverride ?? ParseTurn(credentials.Urls)
                 ?? throw new IOException("sieć blokuje połączenie bezpośrednie i relay");
             link = await RelayConnect.TryAsync(

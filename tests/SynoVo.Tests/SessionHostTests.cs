@@ -19,11 +19,11 @@ public sealed class SessionHostTests(SignalServer server) : IClassFixture<Signal
 
     private async Task<SessionHost> StartAsync(string name, AppSettings? settings = null,
         bool accept = true, bool advertiseClosedPort = false, bool allowDirect = true, bool userSession = true,
-        IClock? clock = null)
+        IClock? clock = null, Uri? signal = null)
     {
         var directory = Path.Combine(_root, name);
         if (settings is not null) new SettingsStore().Save(Path.Combine(directory, "settings.json"), settings);
-        var host = new SessionHost(directory, server.Uri, name, clock)
+        var host = new SessionHost(directory, signal ?? server.Uri, name, clock)
         {
             AdvertiseClosedPort = advertiseClosedPort,
             AllowDirect = allowDirect,
@@ -89,6 +89,7 @@ public sealed class SessionHostTests(SignalServer server) : IClassFixture<Signal
             b.Accept();
         }
         Assert.Equal(accept, (await outcome).Session is not null);
+        Assert.False(b.IsAwaitingAccept);
     }
 
     private sealed class InstantClock : IClock
@@ -124,6 +125,20 @@ public sealed class SessionHostTests(SignalServer server) : IClassFixture<Signal
         Assert.Equal(SessionPathKind.Relay, outcome.Session!.Path);
         await outcome.Session!.SendClipboardAsync("relay");
         Assert.Equal("relay", (await SessionTests.NextAsync<ClipboardItem>((await b.IncomingConnected)!)).Text);
+    }
+
+    /// <summary>With no direct path and a relay given by name, which the client does not resolve,
+    /// the attempt fails as an outcome, the viewer is online again and sends the end.</summary>
+    [Fact]
+    public async Task WithoutADirectPathOrARelayAddressTheAttemptFails()
+    {
+        using var named = new SignalServer("turn:localhost:3478");
+        var b = await StartAsync("B", allowDirect: false, signal: named.Uri);
+        var a = await StartAsync("A", advertiseClosedPort: true, signal: named.Uri);
+        var outcome = await a.ConnectAsync(b.Id, null, default);
+        Assert.Equal(("sieć blokuje połączenie bezpośrednie i relay", "online"), (outcome.Error, a.Status));
+        Assert.Matches(@"session\.end \S+ failed\.", a.Log.Text);
+        Assert.Null(await b.IncomingConnected);
     }
 
     [Fact]

@@ -8,7 +8,10 @@ public sealed class SignalServer : IDisposable
 {
     private readonly Process _process;
 
-    public SignalServer()
+    public SignalServer() : this(null) { }
+
+    /// <summary>[turnUrl] replaces the relay's own URL in the credentials it hands out.</summary>
+    internal SignalServer(string? turnUrl)
     {
         var port = TurnRelay.FreeUdpPort();
         // The test assembly lies in tests/SynoVo.Tests/bin/<configuration>/net10.0.
@@ -18,7 +21,7 @@ public sealed class SignalServer : IDisposable
         while (!Directory.Exists(Path.Combine(stub.FullName, "stubs"))) stub = stub.Parent!;
         var dll = Path.Combine(stub.FullName, "stubs", "SignalServer", "bin", configuration, "net10.0", "SignalServer.dll");
         _process = TurnRelay.StartAndWait("dotnet",
-            $"{dll} --listen http://127.0.0.1:{port} --turn {Relay.Url} --secret {TurnRelay.Secret}", "listening on");
+            $"{dll} --listen http://127.0.0.1:{port} --turn {turnUrl ?? Relay.Url} --secret {TurnRelay.Secret}", "listening on");
         Uri = new Uri($"ws://127.0.0.1:{port}/v1/ws");
     }
 
